@@ -1,0 +1,178 @@
+using System.Collections.Generic;
+using HarmonyLib;
+using UnityEngine;
+
+namespace Lodged
+{
+    internal static class Stuck
+    {
+        // What a stuck item can come to rest on: the world and built pieces.
+        private static int supportMask;
+        internal static int SupportMask
+        {
+            get
+            {
+                // Zero means not yet looked up.
+                if (supportMask == 0)
+                    supportMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain");
+                return supportMask;
+            }
+        }
+
+        // Which look a stuck item shows, kept on the ZDO.
+        internal static readonly int KeyLook = StringExtensionMethods.GetStableHashCode("welvotra.lodged.look");
+        // When it landed, in network time ticks, and how long it has rested.
+        internal static readonly int KeyBorn = StringExtensionMethods.GetStableHashCode("welvotra.lodged.born");
+        internal static readonly int KeyAge = StringExtensionMethods.GetStableHashCode("welvotra.lodged.age");
+
+        /// <summary>
+        /// Each StuckItem's Slot is its index here. Removal swaps in the last entry to keep this
+        /// true.
+        /// </summary>
+        private static readonly List<StuckItem> all = new List<StuckItem>();
+        /// <summary>
+        /// Where the next Tick resumes its walk, wrapping back to the start.
+        /// </summary>
+        private static int cursor;
+
+        // Looked up once, on first use.
+        private static int itemLayer = -1;
+        internal static int ItemLayer
+        { get { return itemLayer < 0 ? itemLayer = LayerMask.NameToLayer("item") : itemLayer; } }
+
+        internal static int Count { get { return all.Count; } }
+
+        internal static bool Create(ItemDrop.ItemData item, int look, Vector3 point, Quaternion rotation)
+        {
+            ItemDrop drop = ItemDrop.DropItem(item, 1, point, rotation);
+            if (drop == null) return false;
+            try
+            {
+                ZNetView view = drop.m_nview;
+                // The item was dropped even without a view, so true stops the caller from dropping
+                // a second one.
+                if (view == null || !view.IsValid()) return true;
+                var zdo = view.GetZDO();
+                // Never zero, which reads as unset.
+                zdo.Set(KeyLook, look != 0 ? look : 1, false);
+                // Landing time in ticks. Limits uses it to choose which items go.
+                zdo.Set(KeyBorn, ZNet.instance.GetTime().Ticks);
+                zdo.Set(KeyAge, 0f);
+                // A throw here is only logged and true is still returned, because the drop already
+                // exists.
+                Attach(drop);
+            }
+            catch (System.Exception ex) { Plugin.Log.LogWarning("stuck item: " + ex.Message); }
+            return true;
+        }
+
+        internal static void Loose(ItemDrop.ItemData item, Vector3 point, Quaternion rotation)
+        {
+            ItemDrop.DropItem(item, 1, point, rotation);
+        }
+
+        // Safe to call more than once: an existing component is reused.
+        internal static void Attach(ItemDrop drop)
+        {
+            var existing = drop.GetComponent<StuckItem>();
+            (existing != null ? existing : drop.gameObject.AddComponent<StuckItem>()).Init();
+        }
+
+        internal static bool IsStuck(ItemDrop drop)
+        {
+            return drop != null && drop.GetComponent<StuckItem>() != null;
+        }
+
+        // Life, aging and the limits walk this one list a slice per frame, so
+        // the cost is flat however many stoppers a fight produced.
+        internal static void Register(StuckItem s)
+        {
+            // A negative Slot means not yet listed, so a second call adds nothing.
+            if (s.Slot < 0) { s.Slot = all.Count; all.Add(s); }
+        }
+
+        internal static void Unregister(StuckItem s)
+        {
+            int i = s.Slot;
+            // An out-of-range or stale slot means the item is no longer listed here.
+            if (i < 0 || i >= all.Count || all[i] != s) return;
+            int last = all.Count - 1;
+            // The last entry fills the gap and takes over the slot. When s itself is last, it is
+            // simply removed.
+            all[i] = all[last];
+            all[i].Slot = i;
+            all.RemoveAt(last);
+            s.Slot = -1;
+        }
+
+        // Switches off the hover colliders of stuck items near a point and
+        // collects them so they can be switched back on.
+        internal static void HideNear(Vector3 point, float radius, List<Collider> hidden)
+        {
+            // Squared distances, so no square root is taken per item.
+            float limit = radius * radius;
+            foreach (var s in all)
+            {
+                var c = s.Hover;
+                if (c == null || !c.enabled) continue;
+                if ((s.transform.position - point).sqrMagnitude >= limit) continue;
+                c.enabled = false;
+                hidden.Add(c);
+            }
+        }
+
+        internal static void Tick()
+        {
+            if (all.Count == 0) return;
+            float now = Time.time;
+            // At most 6 visits per frame. With 60 items, each is visited every 10 frames.
+            int budget = Mathf.Min(all.Count, 6);
+            while (budget-- > 0 && all.Count > 0)
+            {
+                if (cursor >= all.Count) cursor = 0;
+                var s = all[cursor++];
+                // A null entry still uses up budget.
+                if (s == null) continue;
+                try { s.Visit(now); }
+                catch (System.Exception ex) { Plugin.Log.LogWarning("stuck item: " + ex.Message); }
+            }
+            if (now >= nextLimits)
+            {
+                nextLimits = now + 5f;
+                Limits();
+            }
+        }
+
+        // Items past the per-area cap are removed, the rest kept. The count is
+        // rescanned every few seconds. Only the owner removes.
+        private static readonly Dictionary<int, List<StuckItem>> zones = new Dictionary<int, List<StuckItem>>();
+        private static readonly List<long> born = new List<long>();
+        private static float nextLimits;
+
+        private static void Limits()
+        {
+            // Lists are cleared rather than dropped, so zones keep their allocations between
+            // scans.
+            foreach (var kv in zones) kv.Value.Clear();
+            foreach (var s in all)
+            {
+                if (s == null || !s.Valid) continue;
+                List<StuckItem> group;
+                if (!zones.TryGetValue(s.Zone, out group)) zones[s.Zone] = group = new List<StuckItem>();
+                group.Add(s);
+            }
+            int cap = Plugin.PerArea.Value;
+            foreach (var kv in zones)
+            {
+                var group = kv.Value;
+                // Zones at or under the cap are left alone.
+                if (group.Count <= cap) continue;
+                born.Clear();
+                foreach (var s in group) born.Add(s.Born);
+                var doomed = Rules.OverLimit(born, cap);
+                // Items doomed on another peer's side are left for their owner to remove.
+                for (int i = 0; i < group.Count; i++) if (doomed[i] && group[i].IsOwner) group[i].Remove();
+            }
+        }
+    }
+}
