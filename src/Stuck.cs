@@ -175,4 +175,132 @@ namespace Lodged
             }
         }
     }
+
+    /// <summary>
+    /// The component on a stuck drop: it holds still where it hit, shows the look of its
+    /// projectile, ages, and goes when its time is up or what it was stuck in is gone.
+    /// </summary>
+    public sealed class StuckItem : MonoBehaviour
+    {
+        // Its index in Stuck's list, -1 while unlisted.
+        internal int Slot = -1;
+        // The one trigger collider by which the player hovers and picks it up.
+        internal Collider Hover;
+        internal int Zone;
+        internal long Born;
+        private ItemDrop drop;
+        private GameObject look;
+        private float lastVisit;
+
+        internal bool Valid { get { return drop != null && drop.m_nview != null && drop.m_nview.IsValid(); } }
+        internal bool IsOwner { get { return Valid && drop.m_nview.IsOwner(); } }
+
+        // Safe to call again: what is already made is kept.
+        internal void Init()
+        {
+            drop = GetComponent<ItemDrop>();
+            var body = GetComponent<Rigidbody>();
+            if (body != null) body.isKinematic = true;
+            foreach (var c in GetComponentsInChildren<Collider>(true))
+                if (c != Hover) c.enabled = false;
+            if (Hover == null)
+            {
+                var hover = new GameObject("lodged_hover");
+                hover.layer = Stuck.ItemLayer;
+                hover.transform.SetParent(transform, false);
+                var sphere = hover.AddComponent<SphereCollider>();
+                sphere.isTrigger = true;
+                sphere.radius = 0.3f;
+                Hover = sphere;
+            }
+            if (!Valid) return;
+            var zdo = drop.m_nview.GetZDO();
+            if (look == null)
+            {
+                var prefab = Visuals.Get(zdo.GetInt(Stuck.KeyLook));
+                var own = GetComponentsInChildren<Renderer>(true);
+                look = Visuals.Place(prefab, transform);
+                if (look != null)
+                {
+                    look.transform.localPosition = new Vector3(0f, 0f, Visuals.Depth(prefab));
+                    foreach (var r in own) r.enabled = false;
+                }
+            }
+            var zone = ZoneSystem.GetZone(transform.position);
+            Zone = Rules.ZoneKey(zone.x, zone.y);
+            Born = zdo.GetLong(Stuck.KeyBorn);
+            lastVisit = Time.time;
+            Stuck.Register(this);
+        }
+
+        internal void Visit(float now)
+        {
+            if (!Valid) return;
+            var since = now - lastVisit;
+            lastVisit = now;
+            if (!IsOwner) return;
+            // The loaded age is kept on the ZDO, so it survives the area unloading.
+            var zdo = drop.m_nview.GetZDO();
+            var age = zdo.GetFloat(Stuck.KeyAge) + since;
+            zdo.Set(Stuck.KeyAge, age);
+            var world = (ZNet.instance.GetTime() - new System.DateTime(Born)).TotalSeconds;
+            if (Rules.Expired(age, world, Plugin.LifetimeSeconds)) { Remove(); return; }
+            // What it was stuck in is gone.
+            if (Physics.OverlapSphere(transform.position, 0.2f, Stuck.SupportMask).Length == 0)
+            {
+                Stuck.Loose(drop.m_itemData, transform.position, transform.rotation);
+                Remove();
+            }
+        }
+
+        // Only the owner destroys the network object.
+        internal void Remove()
+        {
+            if (IsOwner) ZNetScene.instance.Destroy(gameObject);
+        }
+
+        private void OnDestroy() { Stuck.Unregister(this); }
+    }
+
+    // A drop whose ZDO has a look was stuck: it is stuck again when its area loads again, and on
+    // every client.
+    [HarmonyPatch(typeof(ItemDrop), nameof(ItemDrop.Awake))]
+    internal static class StuckOnLoad
+    {
+        private static void Postfix(ItemDrop __instance)
+        {
+            var view = __instance.m_nview;
+            if (view != null && view.IsValid() && view.GetZDO().GetInt(Stuck.KeyLook) != 0) Stuck.Attach(__instance);
+        }
+    }
+
+    // The look of a stuck item: the renderer of the projectile it came from.
+    internal static class Visuals
+    {
+        // The projectile prefab whose stable name hash is look.
+        internal static GameObject Get(int look)
+        {
+            return ZNetScene.instance ? ZNetScene.instance.GetPrefab(look) : null;
+        }
+
+        // How far the shown copy goes in along the shot.
+        internal static float Depth(GameObject look)
+        {
+            var r = look ? look.GetComponentInChildren<Renderer>() : null;
+            return r ? r.bounds.extents.z : 0f;
+        }
+
+        // A copy of the look's renderer object only, at local zero under parent.
+        internal static GameObject Place(GameObject look, Transform parent)
+        {
+            var r = look ? look.GetComponentInChildren<Renderer>() : null;
+            if (!r) return null;
+            var copy = Object.Instantiate(r.gameObject);
+            copy.name = "lodged_look";
+            copy.transform.SetParent(parent, false);
+            copy.transform.localPosition = Vector3.zero;
+            copy.transform.localRotation = Quaternion.identity;
+            return copy;
+        }
+    }
 }

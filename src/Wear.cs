@@ -592,4 +592,70 @@ namespace Lodged
             if (text != null) __result += "\n" + text;
         }
     }
+
+    /// <summary>
+    /// The wear of a stack of arrows or bolts: its queue of runs, kept in the item's custom data.
+    /// </summary>
+    internal static class Wear
+    {
+        private const string Key = "welvotra.lodged.wear";
+
+        // Arrows and bolts. Spears keep their own durability.
+        internal static bool Tracks(ItemDrop.ItemData item)
+        {
+            return item != null && item.m_shared != null && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo;
+        }
+
+        internal static bool Has(ItemDrop.ItemData item) { return item.m_customData.ContainsKey(Key); }
+
+        /// <summary>
+        /// The stored queue fitted to the stack: extra pieces go off the back, missing ones are fresh
+        /// at the back. No key or an unreadable value reads as all fresh.
+        /// </summary>
+        internal static List<Run> Get(ItemDrop.ItemData item)
+        {
+            var q = new List<Run>();
+            if (item.m_customData.TryGetValue(Key, out var text))
+            {
+                foreach (var part in text.Split(','))
+                {
+                    var pair = part.Split(':');
+                    if (pair.Length != 2 || !int.TryParse(pair[0], out var count) || !int.TryParse(pair[1], out var wear)
+                        || count <= 0 || wear < 0) { q.Clear(); break; }
+                    WearMath.Append(q, new List<Run> { new Run(wear, count) });
+                }
+            }
+            var fitted = WearMath.TakeFront(q, item.m_stack);
+            WearMath.Append(fitted, WearMath.Fresh(item.m_stack - WearMath.Count(fitted)));
+            return fitted;
+        }
+
+        // With no worn piece the key goes, so fresh stacks stay plain.
+        internal static void Set(ItemDrop.ItemData item, List<Run> q)
+        {
+            if (!WearMath.AnyWorn(q)) { item.m_customData.Remove(Key); return; }
+            var parts = new List<string>();
+            foreach (var r in q) parts.Add(r.Count + ":" + r.Wear);
+            item.m_customData[Key] = string.Join(",", parts);
+        }
+
+        internal static void SetSingle(ItemDrop.ItemData item, int wear) { Set(item, new List<Run> { new Run(wear, 1) }); }
+
+        // One line per worn wear level, least worn first; null when no piece is worn.
+        internal static string Text(ItemDrop.ItemData item)
+        {
+            var levels = new SortedDictionary<int, int>();
+            foreach (var r in Get(item))
+                if (r.Wear > 0) levels[r.Wear] = (levels.TryGetValue(r.Wear, out var n) ? n : 0) + r.Count;
+            if (levels.Count == 0) return null;
+            var lines = new List<string>();
+            foreach (var kv in levels)
+            {
+                int left = Mathf.Max(1, Plugin.Life - kv.Key);
+                lines.Add(kv.Value + " × " + left + (left == 1 ? " hit" : " hits") + " left / " + kv.Value + " × осталось " + left + " "
+                    + Rules.Plural(left, "попадание", "попадания", "попаданий"));
+            }
+            return string.Join("\n", lines);
+        }
+    }
 }
