@@ -603,7 +603,7 @@ namespace Lodged
         // Arrows and bolts. Spears keep their own durability.
         internal static bool Tracks(ItemDrop.ItemData item)
         {
-            return item != null && item.m_shared != null && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo;
+            return item != null && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo;
         }
 
         internal static bool Has(ItemDrop.ItemData item) { return item.m_customData.ContainsKey(Key); }
@@ -622,7 +622,7 @@ namespace Lodged
                     var pair = part.Split(':');
                     if (pair.Length != 2 || !int.TryParse(pair[0], out var count) || !int.TryParse(pair[1], out var wear)
                         || count <= 0 || wear < 0) { q.Clear(); break; }
-                    WearMath.Append(q, new List<Run> { new Run(wear, count) });
+                    q.Add(new Run(wear, count));
                 }
             }
             var fitted = WearMath.TakeFront(q, item.m_stack);
