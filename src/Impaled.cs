@@ -349,13 +349,13 @@ internal static class Impaled
     // The body is going away; whatever is stuck goes back on the ground.
     internal static void Release(Character ch)
     {
-        var zdo = ch ? ch.m_nview : null;
-        if (zdo == null || !zdo.IsValid() || !zdo.IsOwner()) return;
-        var z = zdo.GetZDO();
-        var data = z.GetByteArray(KeyIn, null);
+        var view = ch ? ch.m_nview : null;
+        if (view == null || !view.IsValid() || !view.IsOwner()) return;
+        var zdo = view.GetZDO();
+        var data = zdo.GetByteArray(KeyIn, null);
         if (data == null || data.Length < 2) return;
-        foreach (var e in Read(z)) Fall(e.Item, WorldPoint(ch, e), Rotation(ch, e));
-        Write(z, new List<Entry>());
+        foreach (var e in Read(zdo)) Fall(e.Item, WorldPoint(ch, e), Rotation(ch, e));
+        Write(zdo, new List<Entry>());
     }
 }
 
