@@ -110,9 +110,8 @@ internal static class Impaled
             catch (Exception e) { Plugin.Log.LogWarning("unanswered stuck item: " + e.Message); }
         }
 
-        var number = hosts.Count;
-        if (number == 0) return;
-        for (int n = 0, stop = Mathf.Min(number, 4); n < stop && hosts.Count > 0; n++)
+        if (hosts.Count == 0) return;
+        for (int n = 0, stop = Mathf.Min(hosts.Count, 4); n < stop && hosts.Count > 0; n++)
         {
             if (cursor >= hosts.Count) cursor = 0;
             var host = hosts[cursor++];
