@@ -263,13 +263,13 @@ internal static class Impaled
         }
     }
 
-    private static void OnLook(long from, ZDOID id, long shooter, int number)
+    private static void OnLook(long from, ZDOID id, long shooter, int nonce)
     {
         if (shooter == ZDOMan.GetSessionID())
         {
             for (var i = 0; i < sent.Count; i++)
             {
-                if (sent[i].Nonce != number || sent[i].Id != id) continue;
+                if (sent[i].Nonce != nonce || sent[i].Id != id) continue;
                 sent.RemoveAt(i);
                 break;
             }
