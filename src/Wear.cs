@@ -95,9 +95,9 @@ namespace Lodged
             shots.Add(projectile, new Shot { Item = t.Item, Wear = t.Wear, FromAmmo = true });
         }
 
-        internal static Shot Take(Projectile projectile)
+        internal static Shot Find(Projectile projectile)
         {
-            // Take leaves the entry in place. Only Forget removes it.
+            // Find leaves the entry in place. Only Forget removes it.
             return projectile != null && shots.TryGetValue(projectile, out var shot) ? shot : null;
         }
 
@@ -226,7 +226,7 @@ namespace Lodged
             __state = null;
             // Water hits and projectiles that have already hit are left to the game.
             if (!Plugin.On || water || __instance.m_didHit) return;
-            var shot = Shots.Take(__instance);
+            var shot = Shots.Find(__instance);
             // Only a bound shot or a thrown item that respawns on hit can lodge.
             if (shot == null && (!__instance.m_respawnItemOnHit || __instance.m_spawnItem == null)) return;
             var kind = Rules.Classify(Shots.Facts(__instance, shot));
