@@ -77,7 +77,7 @@ namespace Lodged
             if (item.m_dropPrefab == null) item.m_dropPrefab = prefab;
             // Without a drop prefab nothing could be spawned on a hit, so the shot goes untracked.
             if (item.m_dropPrefab == null) return;
-            item.m_worldLevel = (byte)Game.m_worldLevel;
+            item.m_worldLevel = Game.m_worldLevel;
             // ConditionalWeakTable.Add throws on a key that is already there, so any earlier entry
             // is removed first.
             shots.Remove(p);
