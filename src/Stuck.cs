@@ -84,7 +84,7 @@ namespace Lodged
         }
 
         // Life, aging and the limits walk this one list a slice per frame, so
-        // the cost is flat however many stoppers a fight produced.
+        // the cost is flat however many stuck items a fight produced.
         internal static void Register(StuckItem s)
         {
             // A negative Slot means not yet listed, so a second call adds nothing.
