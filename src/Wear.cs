@@ -56,7 +56,7 @@ namespace Lodged
             item.m_equipped = false;
             // The wear travels in the token, not on the item, so the clone must not carry the
             // stack's queue.
-            item.m_customData.Remove("welvotra.lodged.wear");
+            item.m_customData.Remove(Wear.Key);
             // The time lets Tick drop pieces that no projectile claimed within 5 seconds.
             tokens[stack] = new Token { Item = item, Wear = run, Time = Time.time };
         }
@@ -598,7 +598,7 @@ namespace Lodged
     /// </summary>
     internal static class Wear
     {
-        private const string Key = "welvotra.lodged.wear";
+        internal const string Key = "welvotra.lodged.wear";
 
         // Arrows and bolts. Spears keep their own durability.
         internal static bool Tracks(ItemDrop.ItemData item)
